@@ -1,0 +1,15 @@
+using UnityEngine;
+
+namespace VehicleDynamics
+{
+    public class ExcavatorController : MonoBehaviour
+    {
+        // Palanca de bloqueo hidráulico
+        public bool hydraulicLock;
+
+        public bool IsHydraulicLocked()
+        {
+            return hydraulicLock;
+        }
+    }
+}
