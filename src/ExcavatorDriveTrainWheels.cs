@@ -612,8 +612,8 @@ public class ExcavatorDriveTrainWheels : DriveTrainController, ITracksAGX
         _rightGearRange = gearRange;
         _leftGearRange = gearRange;
 
-        _leftGear.setGearRatio(gearRange);
-        _rightGear.setGearRatio(gearRange);
+        SetGearValueLeft(gearRange);
+        SetGearValueRight(gearRange);
     }
 
     private void UpdateDirection(float leftTrackInput, float rightTrackInput)

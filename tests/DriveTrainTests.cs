@@ -26,4 +26,17 @@ public class DriveTrainTests
         });
         Assert.True(Read<PowerLine>(driveTrain, "_powerLine").contains(Read<CombustionEngine>(driveTrain, "_combustionEngine")));
     }
+
+    [Fact]
+    public void SetGearDirectionSetsEveryWheelGear()
+    {
+        var excavator = Build();
+        excavator.SendMessage("Start");
+        var driveTrain = excavator.GetComponent<ExcavatorDriveTrainWheels>();
+
+        driveTrain.SetGearDirection(0.7f);
+
+        var gears = Read<Gear[]>(driveTrain, "_leftGears").Concat(Read<Gear[]>(driveTrain, "_rightGears"));
+        Assert.All(gears, gear => Assert.Equal(0.7f, gear.getGearRatio()));
+    }
 }
