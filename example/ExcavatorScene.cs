@@ -30,7 +30,7 @@ public static class ExcavatorScene
         Write(driveTrain, "rightWheels", Wheels());
         foreach (var wheel in new[] { "_leftVisualChainFrontWheel", "_leftVisualChainBackWheel", "_rightVisualChainFrontWheel", "_rightVisualChainBackWheel" })
         {
-            Write(driveTrain, wheel, new GameObject().AddComponent<Transform>());
+            Write(driveTrain, wheel, new GameObject().transform);
         }
 
         excavator.AddComponent<VehicleContainer>();

@@ -43,6 +43,13 @@ namespace UnityEngine
     {
         private readonly List<Component> _components = new List<Component>();
 
+        public GameObject()
+        {
+            transform = AddComponent<Transform>();
+        }
+
+        public Transform transform { get; }
+
         public T AddComponent<T>() where T : Component, new()
         {
             var component = new T { gameObject = this };

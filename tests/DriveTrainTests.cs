@@ -194,6 +194,10 @@ public class DriveTrainTests
         Assert.True(engine.getEnable());
         Assert.Equal(new Unit[] { newShaft }, engine.getConnections());
         Assert.Contains(Read<TorqueConverter>(_driveTrain, "_torqueConverter"), newShaft.getConnections());
+        foreach (var unit in new Unit[] { _excavator.GetComponent<ExcavatorGearBox>().AGXgear, Read<DryClutch>(_driveTrain, "_leftClutch"), Read<DryClutch>(_driveTrain, "_rightClutch") })
+        {
+            Assert.Equal(2, unit.getConnections().Count);
+        }
     }
 
     [Fact]
