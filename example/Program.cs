@@ -25,6 +25,6 @@ foreach (var arg in args)
         $"levers {tracks.LeftTrackInput:F2} {tracks.RightTrackInput:F2}" +
         $" | gear {Read<Gear[]>(driveTrain, "_leftGears")[0].getGearRatio():F2} {Read<Gear[]>(driveTrain, "_rightGears")[0].getGearRatio():F2}" +
         $" | clutch {Read<DryClutch>(driveTrain, "_leftClutch").isEngaged()} {Read<DryClutch>(driveTrain, "_rightClutch").isEngaged()}" +
-        $" | brakes {Read<agx.Hinge[]>(driveTrain, "_lefttBrakeHinges")[0].getMotor1D().getEnable()}" +
+        $" | brakes {Read<agx.Hinge[]>(driveTrain, "_leftBrakeHinges")[0].getMotor1D().getEnable()}" +
         $" | throttle {Read<CombustionEngine>(driveTrain, "_combustionEngine").getThrottle():F2}");
 }

@@ -85,7 +85,7 @@ public class ExcavatorDriveTrainWheels : DriveTrainController, ITracksAGX
 
     private Gear[] _leftGears;
     private Gear[] _rightGears;
-    private agx.Hinge[] _lefttBrakeHinges;
+    private agx.Hinge[] _leftBrakeHinges;
     private agx.Hinge[] _rightBrakeHinges;
 
     private Differential _leftDifferential;
@@ -275,15 +275,15 @@ public class ExcavatorDriveTrainWheels : DriveTrainController, ITracksAGX
 
         ConnectShafts();
 
-        (_leftGears[0], _lefttBrakeHinges[0]) = CreateSideDriveTrainN(_leftDifferential, leftOuterHinge);
-        (_leftGears[1], _lefttBrakeHinges[1]) = CreateSideDriveTrainN(_leftDifferential, leftOuterMidHinge);
-        (_leftGears[2], _lefttBrakeHinges[2]) = CreateSideDriveTrainN(_leftDifferential, leftInnerMidHinge);
-        (_leftGears[3], _lefttBrakeHinges[3]) = CreateSideDriveTrainN(_leftDifferential, leftInnerHinge);
-        (_leftGears[4], _lefttBrakeHinges[4]) = CreateSideDriveTrainN(_leftDifferential, leftInnerMidHinge2);
-        (_leftGears[5], _lefttBrakeHinges[5]) = CreateSideDriveTrainN(_leftDifferential, leftInnerMidHinge3);
-        (_leftGears[6], _lefttBrakeHinges[6]) = CreateSideDriveTrainN(_leftDifferential, leftInnerMidHinge4);
-        (_leftGears[7], _lefttBrakeHinges[7]) = CreateSideDriveTrainN(_leftDifferential, leftOuterMidHinge2);
-        (_leftGears[8], _lefttBrakeHinges[8]) = CreateSideDriveTrainN(_leftDifferential, leftOuterHinge2);
+        (_leftGears[0], _leftBrakeHinges[0]) = CreateSideDriveTrainN(_leftDifferential, leftOuterHinge);
+        (_leftGears[1], _leftBrakeHinges[1]) = CreateSideDriveTrainN(_leftDifferential, leftOuterMidHinge);
+        (_leftGears[2], _leftBrakeHinges[2]) = CreateSideDriveTrainN(_leftDifferential, leftInnerMidHinge);
+        (_leftGears[3], _leftBrakeHinges[3]) = CreateSideDriveTrainN(_leftDifferential, leftInnerHinge);
+        (_leftGears[4], _leftBrakeHinges[4]) = CreateSideDriveTrainN(_leftDifferential, leftInnerMidHinge2);
+        (_leftGears[5], _leftBrakeHinges[5]) = CreateSideDriveTrainN(_leftDifferential, leftInnerMidHinge3);
+        (_leftGears[6], _leftBrakeHinges[6]) = CreateSideDriveTrainN(_leftDifferential, leftInnerMidHinge4);
+        (_leftGears[7], _leftBrakeHinges[7]) = CreateSideDriveTrainN(_leftDifferential, leftOuterMidHinge2);
+        (_leftGears[8], _leftBrakeHinges[8]) = CreateSideDriveTrainN(_leftDifferential, leftOuterHinge2);
 
         (_rightGears[0], _rightBrakeHinges[0]) = CreateSideDriveTrainN(_rightDifferential, rightOuterHinge);
         (_rightGears[1], _rightBrakeHinges[1]) = CreateSideDriveTrainN(_rightDifferential, rightOuterMidHinge);
@@ -414,7 +414,7 @@ public class ExcavatorDriveTrainWheels : DriveTrainController, ITracksAGX
         _leftGears = new Gear[9];
         _rightGears = new Gear[9];
 
-        _lefttBrakeHinges = new agx.Hinge[9];
+        _leftBrakeHinges = new agx.Hinge[9];
         _rightBrakeHinges = new agx.Hinge[9];
     }
 
@@ -445,11 +445,11 @@ public class ExcavatorDriveTrainWheels : DriveTrainController, ITracksAGX
 
         float mod = value * 1050000;
 
-        for (int i = 0; i < _lefttBrakeHinges.Length; i++)
+        for (int i = 0; i < _leftBrakeHinges.Length; i++)
         {
-            _lefttBrakeHinges[i].getMotor1D().setEnable(value > 0f);
-            _lefttBrakeHinges[i].getMotor1D().setSpeed(0);
-            _lefttBrakeHinges[i].getMotor1D().setForceRange(new agx.RangeReal(-mod, mod));
+            _leftBrakeHinges[i].getMotor1D().setEnable(value > 0f);
+            _leftBrakeHinges[i].getMotor1D().setSpeed(0);
+            _leftBrakeHinges[i].getMotor1D().setForceRange(new agx.RangeReal(-mod, mod));
         }
 
         for (int i = 0; i < _rightBrakeHinges.Length; i++)
@@ -465,11 +465,11 @@ public class ExcavatorDriveTrainWheels : DriveTrainController, ITracksAGX
     {
         float mod = left * 1050000;
         float mod2 = right * 1050000;
-        for (int i = 0; i < _lefttBrakeHinges.Length; i++)
+        for (int i = 0; i < _leftBrakeHinges.Length; i++)
         {
-            _lefttBrakeHinges[i].getMotor1D().setEnable(left > 0f);
-            _lefttBrakeHinges[i].getMotor1D().setSpeed(0);
-            _lefttBrakeHinges[i].getMotor1D().setForceRange(new agx.RangeReal(-mod, mod));
+            _leftBrakeHinges[i].getMotor1D().setEnable(left > 0f);
+            _leftBrakeHinges[i].getMotor1D().setSpeed(0);
+            _leftBrakeHinges[i].getMotor1D().setForceRange(new agx.RangeReal(-mod, mod));
         }
 
         for (int i = 0; i < _rightBrakeHinges.Length; i++)

@@ -67,14 +67,14 @@ public class DriveTrainTests
     {
         Assert.All(Gears(), gear => Assert.Equal(0, gear.getGearRatio()));
         Assert.False(Engaged("_leftClutch") || Engaged("_rightClutch"));
-        AssertBrakes(Brakes("_lefttBrakeHinges").Concat(Brakes("_rightBrakeHinges")).ToArray(), true, 1050000);
+        AssertBrakes(Brakes("_leftBrakeHinges").Concat(Brakes("_rightBrakeHinges")).ToArray(), true, 1050000);
         Assert.Equal(0, Throttle());
     }
 
     [Fact]
     public void StartBuildsTheDriveTrain()
     {
-        var brakes = Brakes("_lefttBrakeHinges").Concat(Brakes("_rightBrakeHinges")).ToArray();
+        var brakes = Brakes("_leftBrakeHinges").Concat(Brakes("_rightBrakeHinges")).ToArray();
         Assert.Equal(18, Gears().Distinct().Count(gear => gear != null));
         Assert.Equal(18, brakes.Distinct().Count());
         AssertBrakes(brakes, true, 1050000);
@@ -96,7 +96,7 @@ public class DriveTrainTests
         Assert.Equal(0.5, Ratio("_leftGears"));
         Assert.Equal(0.5, Ratio("_rightGears"));
         Assert.True(Engaged("_leftClutch") && Engaged("_rightClutch"));
-        AssertBrakes(Brakes("_lefttBrakeHinges"), false, 0);
+        AssertBrakes(Brakes("_leftBrakeHinges"), false, 0);
         Assert.InRange(Throttle(), _driveTrain.minThrottle, _driveTrain.maxTurtleThrottle);
 
         Frame(-0.9f, -0.9f);
@@ -204,10 +204,10 @@ public class DriveTrainTests
     public void SetBrakeSetsEachSidesBrakes()
     {
         _driveTrain.SetBrake(0.5f);
-        AssertBrakes(Brakes("_lefttBrakeHinges").Concat(Brakes("_rightBrakeHinges")).ToArray(), true, 525000);
+        AssertBrakes(Brakes("_leftBrakeHinges").Concat(Brakes("_rightBrakeHinges")).ToArray(), true, 525000);
 
         _driveTrain.SetBrake(0f, 1f);
-        AssertBrakes(Brakes("_lefttBrakeHinges"), false, 0);
+        AssertBrakes(Brakes("_leftBrakeHinges"), false, 0);
         AssertBrakes(Brakes("_rightBrakeHinges"), true, 1050000);
     }
 
