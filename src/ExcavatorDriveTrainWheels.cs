@@ -722,16 +722,16 @@ public class ExcavatorDriveTrainWheels : DriveTrainController, ITracksAGX
             float gearWeak = Mathf.Lerp(weakSingleTrackGearRangeMin, weakSingleTrackGearRangeMax, mag);
 
             float forW = gearStrong * dir;
-            float BackW = -gearWeak * dir;
+            float backW = -gearWeak * dir;
 
             if (leftActive)
             {
                 finalLeft = forW;
-                finalRight = BackW;
+                finalRight = backW;
             }
             else
             {
-                finalLeft = BackW;
+                finalLeft = backW;
                 finalRight = forW;
             }
             finalLeft = Mathf.Lerp(previousLeftTrack, finalLeft, Time.deltaTime * counterRotationLerpSpeed);
@@ -821,8 +821,8 @@ public class ExcavatorDriveTrainWheels : DriveTrainController, ITracksAGX
         if (trackInput)
         {
             float normalizedTurboMode = Mathf.InverseLerp(_currentMinRpms, _currentMaxRpms, customRPM);
-            float modeDependendThrottle = excavatorGearBox.IsTurtleModeActive() ? maxTurtleThrottle : maxRabbitThrottle;
-            throttleValue = Mathf.Lerp(minThrottle, modeDependendThrottle, normalizedTurboMode);
+            float modeDependentThrottle = excavatorGearBox.IsTurtleModeActive() ? maxTurtleThrottle : maxRabbitThrottle;
+            throttleValue = Mathf.Lerp(minThrottle, modeDependentThrottle, normalizedTurboMode);
         }
 
         _combustionEngine.setThrottle(throttleValue);
