@@ -275,25 +275,25 @@ public class ExcavatorDriveTrainWheels : DriveTrainController, ITracksAGX
 
         ConnectShafts();
 
-        (_leftGears[0], _leftBrakeHinges[0]) = CreateSideDriveTrainN(_leftDifferential, leftOuterHinge);
-        (_leftGears[1], _leftBrakeHinges[1]) = CreateSideDriveTrainN(_leftDifferential, leftOuterMidHinge);
-        (_leftGears[2], _leftBrakeHinges[2]) = CreateSideDriveTrainN(_leftDifferential, leftInnerMidHinge);
-        (_leftGears[3], _leftBrakeHinges[3]) = CreateSideDriveTrainN(_leftDifferential, leftInnerHinge);
-        (_leftGears[4], _leftBrakeHinges[4]) = CreateSideDriveTrainN(_leftDifferential, leftInnerMidHinge2);
-        (_leftGears[5], _leftBrakeHinges[5]) = CreateSideDriveTrainN(_leftDifferential, leftInnerMidHinge3);
-        (_leftGears[6], _leftBrakeHinges[6]) = CreateSideDriveTrainN(_leftDifferential, leftInnerMidHinge4);
-        (_leftGears[7], _leftBrakeHinges[7]) = CreateSideDriveTrainN(_leftDifferential, leftOuterMidHinge2);
-        (_leftGears[8], _leftBrakeHinges[8]) = CreateSideDriveTrainN(_leftDifferential, leftOuterHinge2);
+        (_leftGears[0], _leftBrakeHinges[0]) = CreateWheelDriveTrain(_leftDifferential, leftOuterHinge);
+        (_leftGears[1], _leftBrakeHinges[1]) = CreateWheelDriveTrain(_leftDifferential, leftOuterMidHinge);
+        (_leftGears[2], _leftBrakeHinges[2]) = CreateWheelDriveTrain(_leftDifferential, leftInnerMidHinge);
+        (_leftGears[3], _leftBrakeHinges[3]) = CreateWheelDriveTrain(_leftDifferential, leftInnerHinge);
+        (_leftGears[4], _leftBrakeHinges[4]) = CreateWheelDriveTrain(_leftDifferential, leftInnerMidHinge2);
+        (_leftGears[5], _leftBrakeHinges[5]) = CreateWheelDriveTrain(_leftDifferential, leftInnerMidHinge3);
+        (_leftGears[6], _leftBrakeHinges[6]) = CreateWheelDriveTrain(_leftDifferential, leftInnerMidHinge4);
+        (_leftGears[7], _leftBrakeHinges[7]) = CreateWheelDriveTrain(_leftDifferential, leftOuterMidHinge2);
+        (_leftGears[8], _leftBrakeHinges[8]) = CreateWheelDriveTrain(_leftDifferential, leftOuterHinge2);
 
-        (_rightGears[0], _rightBrakeHinges[0]) = CreateSideDriveTrainN(_rightDifferential, rightOuterHinge);
-        (_rightGears[1], _rightBrakeHinges[1]) = CreateSideDriveTrainN(_rightDifferential, rightOuterMidHinge);
-        (_rightGears[2], _rightBrakeHinges[2]) = CreateSideDriveTrainN(_rightDifferential, rightInnerMidHinge);
-        (_rightGears[3], _rightBrakeHinges[3]) = CreateSideDriveTrainN(_rightDifferential, rightInnerHinge);
-        (_rightGears[4], _rightBrakeHinges[4]) = CreateSideDriveTrainN(_rightDifferential, rightInnerMidHinge2);
-        (_rightGears[5], _rightBrakeHinges[5]) = CreateSideDriveTrainN(_rightDifferential, rightInnerMidHinge3);
-        (_rightGears[6], _rightBrakeHinges[6]) = CreateSideDriveTrainN(_rightDifferential, rightInnerMidHinge4);
-        (_rightGears[7], _rightBrakeHinges[7]) = CreateSideDriveTrainN(_rightDifferential, rightOuterMidHinge2);
-        (_rightGears[8], _rightBrakeHinges[8]) = CreateSideDriveTrainN(_rightDifferential, rightOuterHinge2);
+        (_rightGears[0], _rightBrakeHinges[0]) = CreateWheelDriveTrain(_rightDifferential, rightOuterHinge);
+        (_rightGears[1], _rightBrakeHinges[1]) = CreateWheelDriveTrain(_rightDifferential, rightOuterMidHinge);
+        (_rightGears[2], _rightBrakeHinges[2]) = CreateWheelDriveTrain(_rightDifferential, rightInnerMidHinge);
+        (_rightGears[3], _rightBrakeHinges[3]) = CreateWheelDriveTrain(_rightDifferential, rightInnerHinge);
+        (_rightGears[4], _rightBrakeHinges[4]) = CreateWheelDriveTrain(_rightDifferential, rightInnerMidHinge2);
+        (_rightGears[5], _rightBrakeHinges[5]) = CreateWheelDriveTrain(_rightDifferential, rightInnerMidHinge3);
+        (_rightGears[6], _rightBrakeHinges[6]) = CreateWheelDriveTrain(_rightDifferential, rightInnerMidHinge4);
+        (_rightGears[7], _rightBrakeHinges[7]) = CreateWheelDriveTrain(_rightDifferential, rightOuterMidHinge2);
+        (_rightGears[8], _rightBrakeHinges[8]) = CreateWheelDriveTrain(_rightDifferential, rightOuterHinge2);
 
         CalculateMass();
 
@@ -574,7 +574,7 @@ public class ExcavatorDriveTrainWheels : DriveTrainController, ITracksAGX
         return (gear, clutch, brake);
     }
 
-    private (Gear, agx.Hinge) CreateSideDriveTrainN(Differential differential, RotationalActuator actuator)
+    private (Gear, agx.Hinge) CreateWheelDriveTrain(Differential differential, RotationalActuator actuator)
     {
         // Creamos los shafts
         var differentialShaft = new Shaft();
